@@ -188,7 +188,7 @@ namespace Brimerel.Agent.ServiceBundle
 
                 // The test exception is thrown only when the configured environment is TESTING or
                 // an earlier enum value.
-                if (bundleParams.Args.Testing_ThrowException && AgentServiceConfiguration.SysadexEnvironment <= SysadexApiEnvironment.TESTING)
+                if (bundleParams.Args.Testing_ThrowException && AgentServiceConfiguration.TfcEnvironment <= TfcEnvironmentType.TESTING)
                 {
                     throw new Exception("Error while Generating Service Bundle");
                 }
@@ -300,7 +300,7 @@ namespace Brimerel.Agent.ServiceBundle
             sbLogger.ChangeSection(@"Zip File");
             sbLogger.Progress("Creating Service Bundle Zip File");
 
-            sbLogger.Progress("Generating Service bundle complete", logAnyway: true);
+            sbLogger.Progress("Generating Service bundle complete", true, true);
             // The manifest must be written into ToZip before the zip is created, otherwise it is
             // left out of the bundle.
             _serviceBundleManagerBaseFiles.WriteManifestToDisk(sbLogger.Manifest);

@@ -98,8 +98,8 @@ namespace Brimerel.Agent.ServiceBundle
             sbLogger.Manifest.AddLine("===========================================");
             sbLogger.Manifest.AddLine("Agent Version: " + AgentAssemblyVersion.CurrentAppVersion());
             sbLogger.Manifest.AddLine("MS Serial Number: " + parameters.MSSerialNumber);
-            sbLogger.Manifest.AddLine("Brimerel Fisher Cloud Device Name: " + parameters.TfcDeviceName);
-            sbLogger.Manifest.AddLine("Brimerel Fisher Cloud Device Id: " + parameters.TfcDeviceId);
+            sbLogger.Manifest.AddLine("Brimerel Fisher Cloud Device Name: " + parameters.SysadexDeviceName);
+            sbLogger.Manifest.AddLine("Brimerel Fisher Cloud Device Id: " + parameters.SysadexDeviceId);
             sbLogger.Manifest.AddLine($"Generating Service bundle for: {sections}");
             // FindSystemTimeZoneById throws if the local zone id cannot be found, which here ends
             // the whole base-files step before any file is written.

@@ -91,7 +91,7 @@ namespace Brimerel.Agent.ServiceBundle
 
                 // Testing switch that raises the SII warning on purpose, limited to environments
                 // ordered at or below NAFed.
-                if (bundleParams.Args.Testing_ThrowSiiWarning && AgentServiceConfiguration.TfcEnvironment <= TfcEnvironment.NAFed)
+                if (bundleParams.Args.Testing_ThrowSiiWarning && AgentServiceConfiguration.TfcEnvironment <= TfcEnvironmentType.NAFed)
                 {
                     throw new Exception($"LC Service Bundle content is missing. Please check that your LC is upgraded to the newest Instrument Control Software.");
                 }

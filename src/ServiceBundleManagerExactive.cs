@@ -85,7 +85,7 @@ namespace Brimerel.Agent.ServiceBundle
                  .Where(i => i.LastWriteTime.Date >= bundleParams.StartDate && i.LastWriteTime.Date <= bundleParams.EndDate)
                  .ToList();
             sbLogger.Progress($"Adding QExactive log files between {bundleParams.StartDate} and {bundleParams.EndDate} from {logPath}",
-                with_stopwatch: true, with_memory_usage: true);
+                true, true);
             var fileCounter = 0;
             foreach (FileInfo fileInfo in fileInfos)
             {
@@ -112,7 +112,7 @@ namespace Brimerel.Agent.ServiceBundle
             var startDate = bundleParams.EndDate.AddDays(-ServiceBundleSettings.QECalibrationDaysConstant);
             var endDate = bundleParams.EndDate;
             sbLogger.Progress($"Adding QExactive report files between {startDate} and {endDate} from {reportPath}",
-                with_stopwatch: true, with_memory_usage: true);
+                true, true);
             var fileInfos = _directoryManager.GetFilesFromDirectory(directoryInfo, "*.pdf")
                  .Where(i => i.LastWriteTime.Date >= startDate && i.LastWriteTime.Date <= bundleParams.EndDate)
                  .ToList();
@@ -146,7 +146,7 @@ namespace Brimerel.Agent.ServiceBundle
                 var startDate = bundleParams.EndDate.AddDays(-ServiceBundleSettings.QEProcedureResultsDaysConstant);
                 var endDate = bundleParams.EndDate;
                 sbLogger.Progress($"Adding QExactive Procedure Results files between {startDate} and {endDate} from {procedureResultPath}",
-                    with_stopwatch: true, with_memory_usage: true);
+                    true, true);
                 _directoryManager.CopyDirectoryFiles(procedureResultPath, ServiceBundlePaths.ExactiveToZipProcedureResults, startDate, endDate);
                 sbLogger.Progress("Copied QExactive Procedure Results files", false, false);
             }

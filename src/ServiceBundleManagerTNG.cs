@@ -106,8 +106,8 @@ namespace Brimerel.Agent.ServiceBundle
             IServiceBundleLogger sbLogger)
         {
             sbLogger.Progress("Send request for generating service bundle",
-                with_stopwatch: true,
-                with_memory_usage: true);
+                true,
+                true);
             _directoryManager.CreateDirectory(ServiceBundlePaths.TNGDump);
             var deviceServerResult = _deviceCommunicationManager.GenerateServiceBundle(ServiceBundlePaths.TNGDump, bundleParameters.Args.RequestTargetDay);
             if (!deviceServerResult.IsSuccess)
@@ -119,8 +119,8 @@ namespace Brimerel.Agent.ServiceBundle
         public void ExtractTngBundleToZipFolder(IServiceBundleLogger sbLogger)
         {
             sbLogger.Progress("TNG done generating, copying TNG files",
-                with_stopwatch: true,
-                with_memory_usage: true);
+                true,
+                true);
             _directoryManager.CreateDirectory(ServiceBundlePaths.TngToZip);
             var sourceInfo = _directoryManager.GetDirectoryInfo(ServiceBundlePaths.TNGDump);
             var fileInfos = _directoryManager.GetFilesFromDirectory(sourceInfo,

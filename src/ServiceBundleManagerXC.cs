@@ -68,7 +68,7 @@ namespace Brimerel.Agent.ServiceBundle
                     && i.LastWriteTime.Date <= bundleParams.EndDate)
                  .ToList();
             sbLogger.Progress($"Adding XC log files between {bundleParams.StartDate} and {bundleParams.EndDate} from {ServiceBundlePaths.XCLogsPath}",
-                with_stopwatch: true, with_memory_usage: true);
+                true, true);
             var fileCounter = 0;
             foreach (FileInfo fileInfo in fileInfos)
             {

@@ -328,10 +328,11 @@ namespace Brimerel.Agent.ServiceBundle
             };
 
             sbLogger.Progress("Adding to upload queue");
-            var uploadData = new UploadData() { GenerationWarnings = sbLogger.Warnings, GenerationTimeMinutes = sbLogger.GenerationTimeMinutes, ServiceBundleRequestedByUserName = bundleParams.RequestedByUsername, ServiceBundleName = fileName, ShareWithServiceType = shareWithServiceType.ToString(), SignatureBroadcastQueueId = signatureBroadcastQueueId };
+            var uploadData = new UploadData() { GenerationWarnings = sbLogger.Warnings, GenerationTimeMinutes = sbLogger.GenerationTimeMinutes, ServiceBundleRequestedByUserName = bundleParams.RequestedByUsername, ServiceBundleName = fileName, ShareWithServiceType = shareWithServiceType == ShareWithServiceType.None ? EventSourceServiceBundle : shareWithServiceType.ToString(), SignatureBroadcastQueueId = signatureBroadcastQueueId };
 
             // The upload target is always Sysadex. The share type travels as a string in
-            // uploadData, and the progress handler later maps it back to an enum.
+            // uploadData (a plain bundle as "ServiceBundle"), and the progress handler later maps
+            // it back to an enum.
             _cloudUploaderInstanceFactory?.AddToUploadQueue(zipFileName, null, customData, UploadTarget.Sysadex, uploadData);
         }
 
@@ -373,9 +374,8 @@ namespace Brimerel.Agent.ServiceBundle
             if (!string.IsNullOrWhiteSpace(progressItem?.UploadData?.ShareWithServiceType))
             {
                 // The stored string is compared with the event-source constants, "ServiceBundle"
-                // and "RequestSupport", not with enum names. UploadServiceBundle stores
-                // shareWithServiceType.ToString(), so a matching spelling is needed for None or
-                // RequestSupport to be recognised.
+                // and "RequestSupport", which UploadServiceBundle stores for None and
+                // RequestSupport.
                 if (progressItem.UploadData.ShareWithServiceType == ServiceBundleManager.EventSourceServiceBundle)
                 {
                     shareWithServiceType = ShareWithServiceType.None;
@@ -396,9 +396,8 @@ namespace Brimerel.Agent.ServiceBundle
 
             if (!string.IsNullOrEmpty(progressItem?.FileProgress?.SourceFileFullPath))
             {
-                // The file name is the last segment after splitting on backslashes, with empty
-                // segments dropped. For example, C:\SB\Root\bundle.zip gives "bundle.zip".
-                sourceFile = progressItem.FileProgress.SourceFileFullPath.Split(new[] { @"\" }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+                // For example, C:\SB\Root\bundle.zip gives "bundle.zip".
+                sourceFile = _pathManager.GetFileName(progressItem.FileProgress.SourceFileFullPath);
                 sourceFullPath = progressItem.FileProgress.SourceFileFullPath;
             }
 

@@ -179,9 +179,7 @@ namespace Brimerel.Agent.ServiceBundle
                     fileContentBuilder.AppendLine("OperatingSystemBitType :" + (Environment.Is64BitOperatingSystem ? "64 Bit" : "32 Bit"));
                 }
 
-                // This repeats the Win32_OperatingSystem check instead of checking for
-                // Win32_LogicalDisk.
-                if (managementClasses.Contains("Win32_OperatingSystem"))
+                if (managementClasses.Contains("Win32_LogicalDisk"))
                 {
                     systemInformation.LogicalDisks = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_LogicalDisk", disk =>
                     {
@@ -279,13 +277,13 @@ namespace Brimerel.Agent.ServiceBundle
                     if (!string.IsNullOrWhiteSpace(instConfigured.SerialNumber))
                         contentBuilder.AppendLine("Serial Number:  " + instConfigured.SerialNumber);
                     if (!string.IsNullOrWhiteSpace(instConfigured.DriverVersion))
-                        contentBuilder.Append("Driver Version: " + instConfigured.DriverVersion);
+                        contentBuilder.AppendLine("Driver Version: " + instConfigured.DriverVersion);
                     if (instConfigured.LastCalibrationDate != null)
-                        contentBuilder.Append(string.Format("Last calibration date: {0}", instConfigured.LastCalibrationDate));
+                        contentBuilder.AppendLine(string.Format("Last calibration date: {0}", instConfigured.LastCalibrationDate));
                     if (!string.IsNullOrWhiteSpace(instConfigured.LastCalibrationDateComment))
-                        contentBuilder.Append("Calibration comment: " + instConfigured.LastCalibrationDateComment);
+                        contentBuilder.AppendLine("Calibration comment: " + instConfigured.LastCalibrationDateComment);
                     if (instConfigured.LastTuneDate != null)
-                        contentBuilder.Append(string.Format("Last tune date:{0}", instConfigured.LastTuneDate));
+                        contentBuilder.AppendLine(string.Format("Last tune date:{0}", instConfigured.LastTuneDate));
 
                     contentBuilder.AppendLine().AppendLine();
                 }

@@ -17,16 +17,16 @@ namespace Brimerel.Agent.ServiceBundle.Tests
         [Fact]
         public void HistoryKeepsOneEntryPerZipPathAcrossInsertAndUpdate()
         {
-            ICAgentPaths.ICAgentRootFolder = Path.Combine(Path.GetTempPath(), "sb-rules-" + Guid.NewGuid().ToString("N"));
-            var zip = Path.Combine(ServiceBundlePaths.ServiceBundleRoot, "SB_1.zip");
-            var other = Path.Combine(ServiceBundlePaths.ServiceBundleRoot, "SB_2.zip");
+            ICAgentPaths.ICAgentRootFolder = TestHost.AgentRoot;
+            var zip = Path.Combine(ServiceBundlePaths.ServiceBundleRoot, Guid.NewGuid() + ".zip");
+            var other = Path.Combine(ServiceBundlePaths.ServiceBundleRoot, Guid.NewGuid() + ".zip");
 
-            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory("r1", "SB_1.zip", zip, ServiceBundleState.Generated, ShareWithServiceType.None, "user", "pid", "2026-12-01", 1.5, "SN1", false);
-            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory(null, "SB_2.zip", other, ServiceBundleState.Generating, ShareWithServiceType.None, "user", "pid", null, 0, null, false);
-            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory(null, "SB_1.zip", zip, ServiceBundleState.Completed, ShareWithServiceType.None, "user", "pid", null, 1.5, null, true, "upload failed");
+            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory("r1", null, zip, ServiceBundleState.Generated, ShareWithServiceType.None, "user", "pid", "2026-12-01", 1.5, "SN1", false);
+            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory(null, null, other, ServiceBundleState.Generating, ShareWithServiceType.None, "user", "pid", null, 0, null, false);
+            new ServiceBundleHistoryManager().InsertOrUpdateServiceBundleHistory(null, null, zip, ServiceBundleState.Completed, ShareWithServiceType.None, "user", "pid", null, 1.5, null, true, "upload failed");
 
             var history = ServiceBundleHistoryManager.ReadHistory();
-            Assert.Equal(2, history.Count);
+            Assert.Single(history, i => i.SourceFilePath == other);
             var entry = history.Single(i => i.SourceFilePath == zip);
             Assert.Equal(ServiceBundleState.Completed, entry.State);
             Assert.True(entry.IsDownloaded);

@@ -1,0 +1,156 @@
+// Stand-in for the cloud: the gateway client and the uploader keep what they receive in the
+// cloud folder the host settings name, and the local agent database buffers logbook entries
+// until they are synchronized there. Nothing leaves this machine.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Brimerel.Agent.Service.Contracts;
+using Brimerel.Agent.Service.Contracts.FileUpload;
+using Brimerel.Agent.Service.Contracts.SqLite;
+using Brimerel.Agent.Service.Model.General;
+using Brimerel.Agent.Service.Model.SqliteModel;
+using Brimerel.ICSCommon.Model.Inst;
+using Newtonsoft.Json;
+
+namespace Brimerel.Agent.Host
+{
+    public class GwClientFactory : IGwClientFactory
+    {
+        public const string ExecutionStatusFile = "ExecutionStatus.jsonl";
+        public const string AgentStatusFile = "AgentStatus.jsonl";
+        private readonly HostSettings _settings;
+
+        public GwClientFactory(HostSettings settings)
+        {
+            _settings = settings;
+        }
+
+        public void SendAgentServiceDisconnectedStatus()
+        {
+            Cloud.AppendLine(_settings, AgentStatusFile, new { Status = "Disconnected", Time = DateTime.Now });
+        }
+
+        public GwResponse UpdateServiceBundleUploadStatus(UpdateServiceBundleExecutionStatus status)
+        {
+            Cloud.AppendLine(_settings, ExecutionStatusFile, status);
+            return new GwResponse { IsSuccess = true };
+        }
+    }
+
+    /// <summary>
+    /// Keeps each queued file on disk with its data, then uploads it into Uploads\target of the
+    /// cloud folder, raising Started, Progress and Completed; each notification reads the queued
+    /// data back from disk, so each has its own copy.
+    /// </summary>
+    public class CloudUploader : ICloudUploaderInstanceFactory
+    {
+        private readonly HostSettings _settings;
+        private readonly ProgressNotifier _progressNotifier;
+
+        public CloudUploader(HostSettings settings, ProgressNotifier progressNotifier)
+        {
+            _settings = settings;
+            _progressNotifier = progressNotifier;
+        }
+
+        public void AddToUploadQueue(string sourceFileFullPath, string targetFileName, Dictionary<string, object> customData, UploadTarget uploadTarget, UploadData uploadData = null)
+        {
+            var queueFolder = Directory.CreateDirectory(Path.Combine(_settings.CloudFolder, "Queue")).FullName;
+            var queueFile = Path.Combine(queueFolder, Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(queueFile, JsonConvert.SerializeObject(new { sourceFileFullPath, targetFileName, customData, uploadTarget, uploadData }));
+
+            var target = Path.Combine(Directory.CreateDirectory(Path.Combine(_settings.CloudFolder, "Uploads", uploadTarget.ToString())).FullName, targetFileName ?? Path.GetFileName(sourceFileFullPath));
+            Raise(queueFile, UploadProgressType.Started, 0, null);
+            string error = null;
+            try
+            {
+                File.Copy(sourceFileFullPath, target, true);
+                File.WriteAllText(target + ".json", JsonConvert.SerializeObject(customData, Formatting.Indented));
+                Raise(queueFile, UploadProgressType.Progress, 100, null);
+            }
+            catch (Exception e)
+            {
+                error = e.Message;
+            }
+            Raise(queueFile, UploadProgressType.Completed, error == null ? 100 : (int?)null, error);
+            File.Delete(queueFile);
+        }
+
+        private void Raise(string queueFile, UploadProgressType progressType, int? percentDone, string error)
+        {
+            var queued = JsonConvert.DeserializeAnonymousType(File.ReadAllText(queueFile), new { sourceFileFullPath = "", uploadTarget = UploadTarget.Sysadex, uploadData = (UploadData)null });
+            _progressNotifier.RaiseUploadProgress(new UploadProgressItem
+            {
+                UploadTarget = queued.uploadTarget,
+                UploadData = queued.uploadData,
+                ProgressType = progressType,
+                FileProgress = new FileUploadProgressData { SourceFileFullPath = queued.sourceFileFullPath, PercentDone = percentDone, Error = error }
+            });
+        }
+    }
+
+    /// <summary>
+    /// The local agent database: instrument settings from the host settings, logbook entries
+    /// buffered in a file under the agent root until a synchronize moves them into the cloud
+    /// folder.
+    /// </summary>
+    public class LocalAgentDb : ILocalAgentDb, IInstSettingsDal, IBufferedMessageDal, ISynchronizeManager
+    {
+        public const string LogbookFile = "Logbook.jsonl";
+        private static readonly object _lock = new object();
+        private readonly HostSettings _settings;
+
+        public LocalAgentDb(HostSettings settings)
+        {
+            _settings = settings;
+        }
+
+        public IInstSettingsDal InstSettingsDal => this;
+        public IBufferedMessageDal BufferedMessageDal => this;
+        public ISynchronizeManager SynchronizeManager => this;
+
+        private string BufferFile => Path.Combine(_settings.AgentRootFolder, "BufferedMessages.jsonl");
+
+        public InstSettings Get()
+        {
+            return new InstSettings { IsAlmanacEnabled = _settings.IsAlmanacEnabled };
+        }
+
+        public void InsertMessage(AddInstrumentEvent message)
+        {
+            lock (_lock)
+            {
+                Directory.CreateDirectory(_settings.AgentRootFolder);
+                File.AppendAllText(BufferFile, JsonConvert.SerializeObject(message) + Environment.NewLine);
+            }
+        }
+
+        public void TrySynchronize(bool waitUntilSynced)
+        {
+            lock (_lock)
+            {
+                if (!File.Exists(BufferFile))
+                {
+                    return;
+                }
+                Directory.CreateDirectory(_settings.CloudFolder);
+                File.AppendAllText(Path.Combine(_settings.CloudFolder, LogbookFile), File.ReadAllText(BufferFile));
+                File.Delete(BufferFile);
+            }
+        }
+    }
+
+    internal static class Cloud
+    {
+        private static readonly object _lock = new object();
+
+        public static void AppendLine(HostSettings settings, string fileName, object record)
+        {
+            lock (_lock)
+            {
+                Directory.CreateDirectory(settings.CloudFolder);
+                File.AppendAllText(Path.Combine(settings.CloudFolder, fileName), JsonConvert.SerializeObject(record) + Environment.NewLine);
+            }
+        }
+    }
+}

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Brimerel.Agent.Host;
 using Brimerel.Agent.Service.Contracts.ServiceBundle;
+using Brimerel.Agent.Service.Contracts.ShareFilesWithService;
 using Brimerel.Agent.Service.Model.General;
 using Brimerel.Agent.Service.Model.Util;
 using Brimerel.Agent.ServiceBundle;
@@ -23,7 +26,8 @@ namespace Brimerel.Agent.Host.Example
   local <msSerialNumber>                               a bundle requested on this PC
   support <requestSupportParams.json> [message]        a request-support bundle
   reupload <bundle zip>                                upload an existing bundle again
-  disconnect                                           report the agent service disconnected";
+  disconnect                                           report the agent service disconnected
+  share <file|file...> <ticketNumber>                  share picked files with service";
 
         public static int Main(string[] args)
         {
@@ -92,6 +96,15 @@ namespace Brimerel.Agent.Host.Example
                         MSSerialNumber = settings.MassSpec.EffectiveMSSerialNumber
                     };
                     manager.UploadServiceBundleRequest(bundleParams, Path.GetFullPath(Arg(0)), Path.GetFileName(Arg(0)));
+                    return 0;
+                case "share":
+                    // The share runs on a task of its own; started from a task on this scheduler,
+                    // it is queued there too, so the start can wait for it to end.
+                    var schedulers = new ConcurrentExclusiveSchedulerPair();
+                    Task.Factory.StartNew(() => container.Resolve<IShareFilesWithServiceManager>().QueueShareFilesForUpload(Arg(0), Arg(1)),
+                        CancellationToken.None, TaskCreationOptions.None, schedulers.ConcurrentScheduler).Wait();
+                    schedulers.Complete();
+                    schedulers.Completion.Wait();
                     return 0;
                 case "disconnect":
                     container.Resolve<IServiceBundleLogbookManager>().UpdateStateOnAgentDisconnect();

@@ -116,7 +116,7 @@ namespace Brimerel.Agent.ServiceBundle
             {
               // Keeps only the file name, so two sources with the same name in different folders
               // overwrite each other in staging, and the last one copied wins.
-              var destFileName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithServiceToZip, file.Split('\\').Last());
+              var destFileName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithServiceToZip, _pathManager.GetFileName(file));
               _fileManager.Copy(file, destFileName, true);
             }
             else
@@ -172,7 +172,7 @@ namespace Brimerel.Agent.ServiceBundle
         parmList.Add("SerialNumber", knownConfiguredManager.EffectiveMSSerialNumber);
         parmList.Add("RequestedByUsername", ICAgentSettingsInstance.ActiveTfcUsername);
 
-        _cloudUploaderInstanceFactory.AddToUploadQueue(Path.Combine(ServiceBundlePaths.ShareFilesWithService, zipFileName), null, parmList, UploadTarget.ServiceBundle);
+        _cloudUploaderInstanceFactory.AddToUploadQueue(Path.Combine(ServiceBundlePaths.ShareFilesWithService, zipFileName), null, parmList, UploadTarget.Sii);
         _progressNotifier.RaiseNotify(EventSourceShareFilesWithService, "queued file to share with service");
       }
       catch (Exception e)

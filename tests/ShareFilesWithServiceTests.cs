@@ -22,7 +22,7 @@ namespace Brimerel.Agent.ServiceBundle.Tests
 
         private static Service.Model.General.ServiceBundleHistory ShareHistory(string ticket)
         {
-            return ServiceBundleHistoryManager.ReadHistory().Single(i => i.FileName.StartsWith("SF_") && i.FileName.Contains(ticket));
+            return ServiceBundleHistoryManager.ReadHistory().Single(i => i.SourceFilePath.Contains("SF_") && i.SourceFilePath.Contains(ticket));
         }
 
         [Fact]

@@ -212,6 +212,11 @@ namespace Brimerel.Agent.ServiceBundle
 
                 _serviceBundleManagerXc.GetXCLogFiles(logger, bundleParams);
 
+                if (hw.IsTngConfigured)
+                {
+                    _serviceBundleManagerTNG.GetTngFilesAndWait(bundleParams, logger);
+                }
+
                 if (hw.IsExactiveConfigured)
                 {
                     _serviceBundleManagerExactive.GetExactiveFiles(logger, bundleParams);

@@ -137,7 +137,7 @@ namespace Brimerel.Agent.ServiceBundle
                     _progressNotifier.RaiseNotify("ServiceBundle", configuredSystem + " - Extracting " + configuredSystem + " Files to Service Bundle Folder");
                     for (int sd = 0; sd < zipfiles.Length; sd++)
                     {
-                        var outpath = ServiceBundlePaths.ToZip + @"\" + configuredSystem;
+                        var outpath = _pathManager.Combine(ServiceBundlePaths.ToZip, configuredSystem);
                         if (!_directoryManager.Exists(outpath))
                         {
                             _directoryManager.CreateDirectory(outpath);

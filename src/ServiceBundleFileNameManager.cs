@@ -11,6 +11,7 @@ namespace Brimerel.Agent.ServiceBundle
     /// </summary>
     public class ServiceBundleFileNameManager : IServiceBundleFileNameManager
     {
+        private static readonly char[] _invalidChars = Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', ' ' }).ToArray();
         private readonly object _lock = new object();
         private DateTime _lastTime;
 
@@ -39,8 +40,7 @@ namespace Brimerel.Agent.ServiceBundle
         /// </summary>
         private static string ToFileNamePart(string part)
         {
-            var invalid = Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', ' ' }).ToArray();
-            return new string(part.Trim().Select(c => invalid.Contains(c) ? '-' : c).ToArray());
+            return new string(part.Trim().Select(c => _invalidChars.Contains(c) ? '-' : c).ToArray());
         }
     }
 }

@@ -27,12 +27,12 @@ namespace Brimerel.Agent.Host
 
         public void SendAgentServiceDisconnectedStatus()
         {
-            Cloud.AppendLine(_settings, AgentStatusFile, new { Status = "Disconnected", Time = DateTime.Now });
+            Cloud.AppendLine(_settings.CloudFolder, AgentStatusFile, new { Status = "Disconnected", Time = DateTime.Now });
         }
 
         public GwResponse UpdateServiceBundleUploadStatus(UpdateServiceBundleExecutionStatus status)
         {
-            Cloud.AppendLine(_settings, ExecutionStatusFile, status);
+            Cloud.AppendLine(_settings.CloudFolder, ExecutionStatusFile, status);
             return new GwResponse { IsSuccess = true };
         }
     }
@@ -97,7 +97,7 @@ namespace Brimerel.Agent.Host
     public class LocalAgentDb : ILocalAgentDb, IInstSettingsDal, IBufferedMessageDal, ISynchronizeManager
     {
         public const string LogbookFile = "Logbook.jsonl";
-        private static readonly object _lock = new object();
+        private const string BufferFileName = "BufferedMessages.jsonl";
         private readonly HostSettings _settings;
 
         public LocalAgentDb(HostSettings settings)
@@ -109,7 +109,7 @@ namespace Brimerel.Agent.Host
         public IBufferedMessageDal BufferedMessageDal => this;
         public ISynchronizeManager SynchronizeManager => this;
 
-        private string BufferFile => Path.Combine(_settings.AgentRootFolder, "BufferedMessages.jsonl");
+        private string BufferFile => Path.Combine(_settings.AgentRootFolder, BufferFileName);
 
         public InstSettings Get()
         {
@@ -118,16 +118,12 @@ namespace Brimerel.Agent.Host
 
         public void InsertMessage(AddInstrumentEvent message)
         {
-            lock (_lock)
-            {
-                Directory.CreateDirectory(_settings.AgentRootFolder);
-                File.AppendAllText(BufferFile, JsonConvert.SerializeObject(message) + Environment.NewLine);
-            }
+            Cloud.AppendLine(_settings.AgentRootFolder, BufferFileName, message);
         }
 
         public void TrySynchronize(bool waitUntilSynced)
         {
-            lock (_lock)
+            lock (Cloud.Lock)
             {
                 if (!File.Exists(BufferFile))
                 {
@@ -142,14 +138,17 @@ namespace Brimerel.Agent.Host
 
     internal static class Cloud
     {
-        private static readonly object _lock = new object();
+        public static readonly object Lock = new object();
 
-        public static void AppendLine(HostSettings settings, string fileName, object record)
+        /// <summary>
+        /// Appends the record as one JSON line to folder\fileName.
+        /// </summary>
+        public static void AppendLine(string folder, string fileName, object record)
         {
-            lock (_lock)
+            lock (Lock)
             {
-                Directory.CreateDirectory(settings.CloudFolder);
-                File.AppendAllText(Path.Combine(settings.CloudFolder, fileName), JsonConvert.SerializeObject(record) + Environment.NewLine);
+                Directory.CreateDirectory(folder);
+                File.AppendAllText(Path.Combine(folder, fileName), JsonConvert.SerializeObject(record) + Environment.NewLine);
             }
         }
     }

@@ -370,9 +370,10 @@ namespace Brimerel.Agent.ServiceBundle
 
             if (progressItem.UploadData != null)
             {
-                // This overwrites the user name on the shared progress item, so the history, the
-                // logbook and previousProgressItem all receive the Base64 form. The handler runs
-                // for every notification of an upload, so each run encodes the value again.
+                // The uploader hands the same upload data to every notification of an upload, so
+                // the user name is encoded on a copy of it; the history, the logbook and
+                // previousProgressItem receive the Base64 form, encoded once.
+                progressItem.UploadData = JsonConvert.DeserializeObject<UploadData>(JsonConvert.SerializeObject(progressItem.UploadData));
                 progressItem.UploadData.ServiceBundleRequestedByUserName = EncryptUserName(progressItem.UploadData.ServiceBundleRequestedByUserName);
             }
 

@@ -134,21 +134,23 @@ namespace Brimerel.Agent.ServiceBundle
         {
             var fileToWrite = _pathManager.Combine(folderPath, "SystemInformation.txt");
             var managementClasses = new List<string>();
-            // The searcher is never disposed.
-            var managementClassQuery = new ManagementObjectSearcher("SELECT * FROM meta_class WHERE __CLASS LIKE 'Win32_%'");
-            foreach (var managementObj in managementClassQuery.Get())
-            {
-                var managementClassName = managementObj["__CLASS"].ToString();
-                managementClasses.Add(managementClassName);
-            }
-            var fileContentBuilder = new StringBuilder();
-            AppendHeader(fileContentBuilder, "System Information");
-            fileContentBuilder.AppendLine("ComputerName :" + Environment.MachineName);
-
-            #region WmiClasses
-
             try
             {
+                using (var managementClassQuery = new ManagementObjectSearcher("SELECT * FROM meta_class WHERE __CLASS LIKE 'Win32_%'"))
+                using (var managementClassObjects = managementClassQuery.Get())
+                {
+                    foreach (var managementObj in managementClassObjects)
+                    {
+                        var managementClassName = managementObj["__CLASS"].ToString();
+                        managementClasses.Add(managementClassName);
+                    }
+                }
+                var fileContentBuilder = new StringBuilder();
+                AppendHeader(fileContentBuilder, "System Information");
+                fileContentBuilder.AppendLine("ComputerName :" + Environment.MachineName);
+
+                #region WmiClasses
+
                 if (managementClasses.Contains("Win32_ComputerSystem"))
                 {
                     var computerManufacturer = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_ComputerSystem", cs => $"{cs["Manufacturer"]}, {cs["Model"]}, {cs["Description"]}, {cs["SystemType"]}");

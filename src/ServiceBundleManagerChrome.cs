@@ -179,7 +179,7 @@ namespace Brimerel.Agent.ServiceBundle
                     }
                     else
                     {
-                        _serviceBundleLogbookManager.SendExecutionStatus(ServiceBundleState.AgentPreparingServiceBundle, ShareWithServiceType.Disabled, string.Format("Generating SII - {0}", i));
+                        _serviceBundleLogbookManager.SendExecutionStatus(ServiceBundleState.AgentPreparingServiceBundle, ShareWithServiceType.Disabled, string.Format("Generating {0} - {1}", GetConfiguredSystem(), i));
                         Thread.Sleep(20 * 1000);
                     }
                 }

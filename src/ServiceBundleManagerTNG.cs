@@ -72,11 +72,10 @@ namespace Brimerel.Agent.ServiceBundle
                 // re-subscribed on it.
                 _deviceCommunicationManager = _deviceCommunicationFactory.Invoke(DeviceCommunicationType.DeviceType);
                 SubscribeServiceBundleComplete();
-                RegisterAndRequestServiceBundle(bundleParameters, sbLogger);
-                // Created after the request is sent; a completion event arriving before this line
-                // would call Set on the previous or null signal and be lost, leaving the wait to
-                // time out.
+                // Created before the request is sent, so a completion event that arrives before
+                // the wait below still sets this run's signal.
                 _signal = new AutoResetEvent(false);
+                RegisterAndRequestServiceBundle(bundleParameters, sbLogger);
                 // Blocks the calling thread up to ten minutes.
                 if (!_signal.WaitOne(_timeout))
                 {
@@ -88,10 +87,6 @@ namespace Brimerel.Agent.ServiceBundle
             {
                 message = e.Message;
                 sbLogger.Error(e, "MS-Warning");
-                // On failure DeRegisterTNG runs here and again in finally; the first call clears
-                // message, so the second can raise the generic warning if deregistration reports
-                // failure.
-                DeRegisterTNG();
             }
             finally
             {

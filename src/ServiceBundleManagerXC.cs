@@ -72,10 +72,10 @@ namespace Brimerel.Agent.ServiceBundle
             var fileCounter = 0;
             foreach (FileInfo fileInfo in fileInfos)
             {
-                // EndsWith here is case-sensitive and culture-aware, so ".LOG" or ".TXT" files are
-                // not copied.
-                if (fileInfo.FullName.EndsWith(".log")
-                    || fileInfo.FullName.EndsWith(".txt"))
+                // The extension is matched in any case, as Windows names it, so ".LOG" and ".TXT"
+                // files are copied too.
+                if (fileInfo.FullName.EndsWith(".log", StringComparison.OrdinalIgnoreCase)
+                    || fileInfo.FullName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
                 {
                     string destFile = _pathManager.Combine(ServiceBundlePaths.XCToZip, fileInfo.Name);
                     _fileManager.Copy(fileInfo.FullName, destFile, true);

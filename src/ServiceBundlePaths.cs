@@ -76,7 +76,7 @@ namespace Brimerel.Agent.ServiceBundle
         {
             get
             {
-                return "C:\\Program Files(x86)\\Brimerel\\IQ Reports";
+                return "C:\\Program Files (x86)\\Brimerel\\IQ Reports";
             }
         }
         public static string TNGDump

@@ -30,6 +30,7 @@ namespace Brimerel.Agent.ServiceBundle
     private readonly IFileManager _fileManager;
     private readonly IPathManager _pathManager;
     private readonly IZipFileManager _zipFileManager;
+    private static readonly object _shareLock = new object();
 
     public ShareFilesWithServiceManager(
         IServiceBundleLogbookManager serviceBundleLogbookManager,
@@ -66,15 +67,18 @@ namespace Brimerel.Agent.ServiceBundle
       {
         var registeredByUsername = ICAgentSettingsInstance.Token?.RegisteredByUserName;
 
-        // The check and the set below are not atomic, so two calls arriving together can both
-        // pass; the flag only stops a request that arrives after one is already running.
-        if (IAConstants.IsShareFileWithServiceGenerationInProgress)
+        // The check and the set below run under one lock, so of two calls arriving together only
+        // one passes; the flag stops any request that arrives while one is running.
+        lock (_shareLock)
         {
-          _progressNotifier.RaiseNotifyWarning(EventSourceShareFilesWithService, "Share Files with service zipfile generation is already in progress, cancelling request");
-          return;
-        }
+          if (IAConstants.IsShareFileWithServiceGenerationInProgress)
+          {
+            _progressNotifier.RaiseNotifyWarning(EventSourceShareFilesWithService, "Share Files with service zipfile generation is already in progress, cancelling request");
+            return;
+          }
 
-        IAConstants.IsShareFileWithServiceGenerationInProgress = true;
+          IAConstants.IsShareFileWithServiceGenerationInProgress = true;
+        }
 
         try
         {
@@ -114,9 +118,14 @@ namespace Brimerel.Agent.ServiceBundle
           {
             if (_fileManager.Exists(file))
             {
-              // Keeps only the file name, so two sources with the same name in different folders
-              // overwrite each other in staging, and the last one copied wins.
-              var destFileName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithServiceToZip, _pathManager.GetFileName(file));
+              // Keeps only the file name; a later source with a name already staged, from another
+              // folder, is staged as "name (2).ext", "name (3).ext" and so on.
+              var fileName = _pathManager.GetFileName(file);
+              var destFileName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithServiceToZip, fileName);
+              for (var copyNumber = 2; _fileManager.Exists(destFileName); copyNumber++)
+              {
+                destFileName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithServiceToZip, $"{Path.GetFileNameWithoutExtension(fileName)} ({copyNumber}){Path.GetExtension(fileName)}");
+              }
               _fileManager.Copy(file, destFileName, true);
             }
             else
@@ -178,6 +187,10 @@ namespace Brimerel.Agent.ServiceBundle
       catch (Exception e)
       {
         _progressNotifier.RaiseNotifyError(EventSourceShareFilesWithService, e, methodName: "CreateZipAndQueueForUpload");
+        // The entry is closed with the error, as a failed bundle generation is, so the history
+        // does not keep showing the zip that is deleted below.
+        _serviceBundleHistoryManager.InsertOrUpdateServiceBundleHistory(null, zipFileName, fileFullName, ServiceBundleState.Completed, ShareWithServiceType.ShareFilesWithService, ICAgentSettingsInstance.ActiveTfcUsername,
+            ICAgentSettingsInstance.ActiveTfcPrincipalId, null, 0.0, null, false, e.Message);
         _serviceBundleLogbookManager.AddLogBookEntryForSBUpload(ShareWithServiceType.ShareFilesWithService, e.Message);
         //If above step fails, go back to Ready state
         IAConstants.IsShareFileWithServiceGenerationInProgress = false;

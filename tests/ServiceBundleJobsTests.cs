@@ -47,6 +47,7 @@ namespace Brimerel.Agent.ServiceBundle.Tests
             var history = TestHost.History(zip);
             Assert.Equal(ServiceBundleState.Completed, history.State);
             Assert.Equal(ShareWithServiceType.None, history.ShareWithServiceType);
+            Assert.Equal("amFuZQ==", history.RequestedBy); // "jane", encoded once for all the upload's notifications
             Assert.True(history.IsDownloaded);
             Assert.Equal(Path.GetFileName(zip), history.FileName);
             Assert.NotNull(TestHost.CloudFile(settings, "Uploads", "Sysadex", Path.GetFileName(zip)));

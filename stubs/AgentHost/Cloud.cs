@@ -39,8 +39,8 @@ namespace Brimerel.Agent.Host
 
     /// <summary>
     /// Keeps each queued file on disk with its data, then uploads it into Uploads\target of the
-    /// cloud folder, raising Started, Progress and Completed; each notification reads the queued
-    /// data back from disk, so each has its own copy.
+    /// cloud folder, raising Started, Progress and Completed; every notification of an upload
+    /// carries the upload data object that was queued.
     /// </summary>
     public class CloudUploader : ICloudUploaderInstanceFactory
     {
@@ -60,31 +60,30 @@ namespace Brimerel.Agent.Host
             File.WriteAllText(queueFile, JsonConvert.SerializeObject(new { sourceFileFullPath, targetFileName, customData, uploadTarget, uploadData }));
 
             var target = Path.Combine(Directory.CreateDirectory(Path.Combine(_settings.CloudFolder, "Uploads", uploadTarget.ToString())).FullName, targetFileName ?? Path.GetFileName(sourceFileFullPath));
-            Raise(queueFile, UploadProgressType.Started, 0, null);
+            Raise(sourceFileFullPath, uploadTarget, uploadData, UploadProgressType.Started, 0, null);
             string error = null;
             try
             {
                 File.Copy(sourceFileFullPath, target, true);
                 File.WriteAllText(target + ".json", JsonConvert.SerializeObject(customData, Formatting.Indented));
-                Raise(queueFile, UploadProgressType.Progress, 100, null);
+                Raise(sourceFileFullPath, uploadTarget, uploadData, UploadProgressType.Progress, 100, null);
             }
             catch (Exception e)
             {
                 error = e.Message;
             }
-            Raise(queueFile, UploadProgressType.Completed, error == null ? 100 : (int?)null, error);
+            Raise(sourceFileFullPath, uploadTarget, uploadData, UploadProgressType.Completed, error == null ? 100 : (int?)null, error);
             File.Delete(queueFile);
         }
 
-        private void Raise(string queueFile, UploadProgressType progressType, int? percentDone, string error)
+        private void Raise(string sourceFileFullPath, UploadTarget uploadTarget, UploadData uploadData, UploadProgressType progressType, int? percentDone, string error)
         {
-            var queued = JsonConvert.DeserializeAnonymousType(File.ReadAllText(queueFile), new { sourceFileFullPath = "", uploadTarget = UploadTarget.Sysadex, uploadData = (UploadData)null });
             _progressNotifier.RaiseUploadProgress(new UploadProgressItem
             {
-                UploadTarget = queued.uploadTarget,
-                UploadData = queued.uploadData,
+                UploadTarget = uploadTarget,
+                UploadData = uploadData,
                 ProgressType = progressType,
-                FileProgress = new FileUploadProgressData { SourceFileFullPath = queued.sourceFileFullPath, PercentDone = percentDone, Error = error }
+                FileProgress = new FileUploadProgressData { SourceFileFullPath = sourceFileFullPath, PercentDone = percentDone, Error = error }
             });
         }
     }

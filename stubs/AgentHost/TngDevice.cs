@@ -1,10 +1,10 @@
 // Stand-in for the TNG instrument device: it answers a service bundle request by writing a zip of
 // the instrument's files (the host settings' TngInstrumentFolder) into the requested folder, and
-// raises ServiceBundleCompleted a moment later on another thread, as the device does.
+// raises ServiceBundleCompleted as soon as the zip is written, before the request returns, as a
+// fast instrument does.
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Threading.Tasks;
 using Brimerel.Agent.Service.Contracts.DeviceCommunication;
 
 namespace Brimerel.Agent.Host
@@ -29,7 +29,7 @@ namespace Brimerel.Agent.Host
             var zip = Path.Combine(path, "TNG_" + (requestTargetDay ?? DateTime.Today.ToString("yyyy-MM-dd")) + ".zip");
             File.Delete(zip);
             ZipFile.CreateFromDirectory(_settings.TngInstrumentFolder, zip);
-            Task.Delay(500).ContinueWith(_ => OnServerEvent?.Invoke(this, new ServerEventArgs { ServerEventDetail = new ServerEventDetail { EventName = "ServiceBundleCompleted" } }));
+            OnServerEvent?.Invoke(this, new ServerEventArgs { ServerEventDetail = new ServerEventDetail { EventName = "ServiceBundleCompleted" } });
             return new DeviceServerResult { IsSuccess = true };
         }
 

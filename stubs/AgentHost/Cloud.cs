@@ -38,9 +38,9 @@ namespace Brimerel.Agent.Host
     }
 
     /// <summary>
-    /// Keeps each queued file on disk with its data, then uploads it into Uploads\target of the
-    /// cloud folder, raising Started, Progress and Completed; every notification of an upload
-    /// carries the upload data object that was queued.
+    /// Uploads each queued file into Uploads\target of the cloud folder, raising Started, Progress
+    /// and Completed; every notification of an upload carries the upload data object that was
+    /// queued.
     /// </summary>
     public class CloudUploader : ICloudUploaderInstanceFactory
     {
@@ -55,10 +55,6 @@ namespace Brimerel.Agent.Host
 
         public void AddToUploadQueue(string sourceFileFullPath, string targetFileName, Dictionary<string, object> customData, UploadTarget uploadTarget, UploadData uploadData = null)
         {
-            var queueFolder = Directory.CreateDirectory(Path.Combine(_settings.CloudFolder, "Queue")).FullName;
-            var queueFile = Path.Combine(queueFolder, Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(queueFile, JsonConvert.SerializeObject(new { sourceFileFullPath, targetFileName, customData, uploadTarget, uploadData }));
-
             var target = Path.Combine(Directory.CreateDirectory(Path.Combine(_settings.CloudFolder, "Uploads", uploadTarget.ToString())).FullName, targetFileName ?? Path.GetFileName(sourceFileFullPath));
             Raise(sourceFileFullPath, uploadTarget, uploadData, UploadProgressType.Started, 0, null);
             string error = null;
@@ -73,7 +69,6 @@ namespace Brimerel.Agent.Host
                 error = e.Message;
             }
             Raise(sourceFileFullPath, uploadTarget, uploadData, UploadProgressType.Completed, error == null ? 100 : (int?)null, error);
-            File.Delete(queueFile);
         }
 
         private void Raise(string sourceFileFullPath, UploadTarget uploadTarget, UploadData uploadData, UploadProgressType progressType, int? percentDone, string error)

@@ -55,9 +55,9 @@ namespace Brimerel.Agent.ServiceBundle
             TimeSpan time = _stopwatch.Elapsed;
             // Hours appear only when non-zero, so 75.5 seconds gives "01:15.500" and 1 h 2 min 3 s
             // gives "01:02:03.000".
-            string timely = (time.Hours > 0 ? time.Hours.ToString("00") + ":" : "") + time.Minutes.ToString("00") + ":" + time.Seconds.ToString("00") + "." + time.Milliseconds.ToString("000");
+            string elapsedTime = (time.Hours > 0 ? time.Hours.ToString("00") + ":" : "") + time.Minutes.ToString("00") + ":" + time.Seconds.ToString("00") + "." + time.Milliseconds.ToString("000");
 
-            Manifest.AddLine(string.Format("{0,-5} {1}", timely, message));
+            Manifest.AddLine(string.Format("{0,-5} {1}", elapsedTime, message));
         }
 
         public double GenerationTimeMinutes { get; private set;}

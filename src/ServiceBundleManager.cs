@@ -374,7 +374,7 @@ namespace Brimerel.Agent.ServiceBundle
                 // the user name is encoded on a copy of it; the history, the logbook and
                 // previousProgressItem receive the Base64 form, encoded once.
                 progressItem.UploadData = JsonConvert.DeserializeObject<UploadData>(JsonConvert.SerializeObject(progressItem.UploadData));
-                progressItem.UploadData.ServiceBundleRequestedByUserName = EncryptUserName(progressItem.UploadData.ServiceBundleRequestedByUserName);
+                progressItem.UploadData.ServiceBundleRequestedByUserName = EncodeUserName(progressItem.UploadData.ServiceBundleRequestedByUserName);
             }
 
             if (!string.IsNullOrWhiteSpace(progressItem?.UploadData?.ShareWithServiceType))
@@ -492,18 +492,18 @@ namespace Brimerel.Agent.ServiceBundle
             previousProgressItem = progressItem;
         }
 
-        private string EncryptUserName(string paramString)
+        private string EncodeUserName(string userName)
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(paramString))
+                if (string.IsNullOrWhiteSpace(userName))
                 {
                     return string.Empty;
                 }
 
                 // The name is encoded as ASCII, so any non-ASCII character becomes '?' before
                 // Base64. Null, blank or failed input gives an empty string.
-                return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(paramString));
+                return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(userName));
             }
             catch (Exception)
             {

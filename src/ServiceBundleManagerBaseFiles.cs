@@ -153,12 +153,12 @@ namespace Brimerel.Agent.ServiceBundle
 
                 if (managementClasses.Contains("Win32_ComputerSystem"))
                 {
-                    var computerManufacturer = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_ComputerSystem", cs => $"{cs["Manufacturer"]}, {cs["Model"]}, {cs["Description"]}, {cs["SystemType"]}");
-                    if (computerManufacturer.Count > 0)
-                        fileContentBuilder.AppendLine("ComputerModel :" + computerManufacturer[0]);
-                    computerManufacturer = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_ComputerSystem", cs => cs["UserName"]?.ToString());
-                    if (computerManufacturer.Count > 0)
-                        fileContentBuilder.AppendLine("UserName :" + computerManufacturer[0]);
+                    var computerSystem = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_ComputerSystem", cs => $"{cs["Manufacturer"]}, {cs["Model"]}, {cs["Description"]}, {cs["SystemType"]}");
+                    if (computerSystem.Count > 0)
+                        fileContentBuilder.AppendLine("ComputerModel :" + computerSystem[0]);
+                    computerSystem = BaseFiles_SystemManagementHelper.ManagementInformationExtractor("Win32_ComputerSystem", cs => cs["UserName"]?.ToString());
+                    if (computerSystem.Count > 0)
+                        fileContentBuilder.AppendLine("UserName :" + computerSystem[0]);
                 }
 
                 if (managementClasses.Contains("Win32_BIOS"))

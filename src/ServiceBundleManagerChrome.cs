@@ -135,7 +135,7 @@ namespace Brimerel.Agent.ServiceBundle
                     var zipfiles = di.GetFiles("*.zip");
 
                     _progressNotifier.RaiseNotify("ServiceBundle", configuredSystem + " - Extracting " + configuredSystem + " Files to Service Bundle Folder");
-                    for (int sd = 0; sd < zipfiles.Length; sd++)
+                    for (int i = 0; i < zipfiles.Length; i++)
                     {
                         var outpath = _pathManager.Combine(ServiceBundlePaths.ToZip, configuredSystem);
                         if (!_directoryManager.Exists(outpath))
@@ -146,7 +146,7 @@ namespace Brimerel.Agent.ServiceBundle
                         // All zips extract into the same folder, so an entry name that repeats
                         // across zips may collide, depending on how ExtractToDirectory handles
                         // files that already exist.
-                        _zipFileManager.ExtractToDirectory(zipfiles[sd].FullName, outpath);
+                        _zipFileManager.ExtractToDirectory(zipfiles[i].FullName, outpath);
                     }
                     _directoryManager.Delete(di.FullName, true);
                 }
@@ -198,8 +198,8 @@ namespace Brimerel.Agent.ServiceBundle
             {
                 if (regKey != null)
                 {
-                    var siiInstrExistsInRegistry = regKey.GetSubKeyNames();
-                    foreach (var registryName in siiInstrExistsInRegistry)
+                    var subKeyNames = regKey.GetSubKeyNames();
+                    foreach (var registryName in subKeyNames)
                     {
                         if (registryName == siiXcaliburRegistryEntryName)
                         {

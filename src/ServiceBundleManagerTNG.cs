@@ -135,13 +135,13 @@ namespace Brimerel.Agent.ServiceBundle
             {
                 var deviceServerResult = _deviceCommunicationManager.DeRegister(DeviceCommunicationEventType.ServiceBundle);
 
-                var messageSuccess = "MS Service Bundle content is missing.Please check that your MS is upgraded to the newest Instrument Control Software.";
+                var warningMessage = "MS Service Bundle content is missing.Please check that your MS is upgraded to the newest Instrument Control Software.";
 
                 // The generic warning is raised only when no earlier error message was recorded
                 // for this run.
                 if (!deviceServerResult.IsSuccess && string.IsNullOrEmpty(message))
                 {
-                    _progressNotifier.RaiseNotify("ServiceBundle", $"MS-Warning:{messageSuccess}", ProgressNotifyColor.Warning, null);
+                    _progressNotifier.RaiseNotify("ServiceBundle", $"MS-Warning:{warningMessage}", ProgressNotifyColor.Warning, null);
                 }
 
                 message = string.Empty;

@@ -33,10 +33,10 @@ namespace Brimerel.Agent.ServiceBundle
         {
             try
             {
-                var xc=_installedSoftwareManager.CollectBrimerelInstalledPrograms()?.InstalledBrimerelPrograms.Any(m => m.SoftwareName == "Xcalibur");
+                var isXcaliburInstalled=_installedSoftwareManager.CollectBrimerelInstalledPrograms()?.InstalledBrimerelPrograms.Any(m => m.SoftwareName == "Xcalibur");
                 // On a Chromeleon system the section is skipped unless Xcalibur is also installed;
                 // a null program list counts as not installed.
-                if (_cmConfigurationManager.IsCmSystemDetected && xc != true)
+                if (_cmConfigurationManager.IsCmSystemDetected && isXcaliburInstalled != true)
                 {
                     return;
                 }

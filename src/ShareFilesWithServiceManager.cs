@@ -103,14 +103,14 @@ namespace Brimerel.Agent.ServiceBundle
           var displayTimestamp = DateTime.Now;
           // Not passed on below; shaped like "03/14/2024; 2:05 PM EST".
           var displayTimeStampInstanceTimeZone = $"{displayTimestamp.ToString("MM/dd/yyyy")}; {displayTimestamp.ToShortTimeString()} {GetTimeZoneAbbrevation()}";
-          var knownConfiguredManager = _knownConfiguredManager.GetWellKnownConfiguredMassSpec();
-          var zipFileName = _serviceBundleFileNameManager.ServiceBundleOrShareFileWithServiceName(knownConfiguredManager.EffectiveMSSerialNumber, ICAgentSettingsInstance.ActiveTfcUsername, "SF", ticketNumber);
+          var massSpec = _knownConfiguredManager.GetWellKnownConfiguredMassSpec();
+          var zipFileName = _serviceBundleFileNameManager.ServiceBundleOrShareFileWithServiceName(massSpec.EffectiveMSSerialNumber, ICAgentSettingsInstance.ActiveTfcUsername, "SF", ticketNumber);
           var fileFullName = _pathManager.Combine(ServiceBundlePaths.ShareFilesWithService, zipFileName);
 
           // Records the bundle as BeingCreated before any copying, so the history shows it even if
           // a later step throws.
           _serviceBundleHistoryManager.InsertOrUpdateServiceBundleHistory(null, zipFileName, fileFullName, ServiceBundleState.BeingCreated, ShareWithServiceType.ShareFilesWithService, ICAgentSettingsInstance.ActiveTfcUsername,
-              ICAgentSettingsInstance.ActiveTfcPrincipalId, null, 0.0, knownConfiguredManager.EffectiveMSSerialNumber, false, null);
+              ICAgentSettingsInstance.ActiveTfcPrincipalId, null, 0.0, massSpec.EffectiveMSSerialNumber, false, null);
 
           _progressNotifier.RaiseNotify(EventSourceShareFilesWithService, $"Creating zip file to share with service containing {sourceFileList.Count} file{sourceItemCountSuffix}");
 
@@ -156,11 +156,11 @@ namespace Brimerel.Agent.ServiceBundle
     {
       try
       {
-        var knownConfiguredManager = _knownConfiguredManager.GetWellKnownConfiguredMassSpec();
+        var massSpec = _knownConfiguredManager.GetWellKnownConfiguredMassSpec();
 
         // An empty serial number is only logged; the zip is still built and queued with that
         // value.
-        if (string.IsNullOrWhiteSpace(knownConfiguredManager.EffectiveMSSerialNumber))
+        if (string.IsNullOrWhiteSpace(massSpec.EffectiveMSSerialNumber))
         {
           _progressNotifier.RaiseNotifyLogOnly(EventSourceShareFilesWithService, "MS Serial Number is empty");
         }
@@ -168,7 +168,7 @@ namespace Brimerel.Agent.ServiceBundle
         _zipFileManager.CreateFromDirectory(ServiceBundlePaths.ShareFilesWithServiceToZip, fileFullName);
 
         _serviceBundleHistoryManager.InsertOrUpdateServiceBundleHistory(null, zipFileName, fileFullName, ServiceBundleState.Created, ShareWithServiceType.ShareFilesWithService, ICAgentSettingsInstance.ActiveTfcUsername,
-            ICAgentSettingsInstance.ActiveTfcPrincipalId, null, 0.0, knownConfiguredManager.EffectiveMSSerialNumber, false, null);
+            ICAgentSettingsInstance.ActiveTfcPrincipalId, null, 0.0, massSpec.EffectiveMSSerialNumber, false, null);
 
         // Without a token the zip stays on disk in the Created state and nothing is queued.
         if (!ICAgentSettingsInstance.HasToken())
@@ -178,7 +178,7 @@ namespace Brimerel.Agent.ServiceBundle
         }
 
         var parmList = new Dictionary<string, object>();
-        parmList.Add("SerialNumber", knownConfiguredManager.EffectiveMSSerialNumber);
+        parmList.Add("SerialNumber", massSpec.EffectiveMSSerialNumber);
         parmList.Add("RequestedByUsername", ICAgentSettingsInstance.ActiveTfcUsername);
 
         _cloudUploaderInstanceFactory.AddToUploadQueue(Path.Combine(ServiceBundlePaths.ShareFilesWithService, zipFileName), null, parmList, UploadTarget.Sii);
@@ -223,11 +223,11 @@ namespace Brimerel.Agent.ServiceBundle
     public string GetTimeZoneAbbrevation()
     {
       char[] charArray = { ' ' };
-      var name = TimeZone.CurrentTimeZone.StandardName.Split(charArray, StringSplitOptions.RemoveEmptyEntries);
+      var words = TimeZone.CurrentTimeZone.StandardName.Split(charArray, StringSplitOptions.RemoveEmptyEntries);
       var abbrevation = string.Empty;
 
-      foreach (var n in name)
-        abbrevation += n[0];
+      foreach (var word in words)
+        abbrevation += word[0];
 
       return abbrevation;
     }

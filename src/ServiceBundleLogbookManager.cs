@@ -138,7 +138,7 @@ namespace Brimerel.Agent.ServiceBundle
                 // queued; the update is dropped after a notice.
                 if (!ICAgentSettingsInstance.HasToken() || IAConstants.IsAgentUpdateInProgress)
                 {
-                    var logInfo = null as string;
+                    string logInfo = null;
                     // Appending null to a string leaves it unchanged, so logInfo holds only the
                     // reasons that apply, for example " no token update in progress" when both do.
                     logInfo += !ICAgentSettingsInstance.HasToken() ? " no token" : null;

@@ -169,7 +169,7 @@ namespace Brimerel.Agent.ServiceBundle
         /// </summary>
         private void KeepReportingServiceBundleExecutionStatus()
         {
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 for (int i = 0; i < 900; i++)
                 {

@@ -21,7 +21,6 @@ namespace Brimerel.Agent.ServiceBundle
         private readonly TimeSpan _timeout = TimeSpan.FromMinutes(10);
         private readonly IProgressNotifier _progressNotifier;
         private string message = string.Empty;
-        private ServiceBundleLogger serviceBundleLogger;
         /// <summary>
         /// Static, so it is shared by every instance; the event handler and callback signal
         /// whichever wait is current.
@@ -92,8 +91,6 @@ namespace Brimerel.Agent.ServiceBundle
             {
                 DeRegisterTNG();
             }
-
-            return;
         }
 
 
@@ -123,9 +120,8 @@ namespace Brimerel.Agent.ServiceBundle
             // Every zip in TNGDump is extracted, including any left from earlier runs.
             for (int i = 0; i < fileInfos.Length; i++)
             {
-                var destinationDir = ServiceBundlePaths.TngToZip;
                 _zipFileManager.ExtractToDirectory(fileInfos[i].FullName,
-                    destinationDir);
+                    ServiceBundlePaths.TngToZip);
             }
         }
 

@@ -50,7 +50,6 @@ namespace Brimerel.Agent.ServiceBundle
       _serviceBundleFileNameManager = serviceBundleFileNameManager;
       _serviceBundleHistoryManager = serviceBundleHistoryManager;
       _progressNotifier = progressNotifier;
-      _progressNotifier = progressNotifier;
       _cloudUploaderInstanceFactory = cloudUploaderInstanceFactory;
       _fileManager = fileManager;
       _pathManager = pathManager;

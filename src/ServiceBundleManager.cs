@@ -250,7 +250,7 @@ namespace Brimerel.Agent.ServiceBundle
                 logger.StopStopwatch();
 
                 // Errors are reported to the logbook and history only when bundleParams exists
-                // with a principal id. Failures before line 167, or requests without a principal
+                // with a principal id. Failures before it is built, or requests without a principal
                 // id, only raise a notifier error.
                 if (!string.IsNullOrWhiteSpace(bundleParams?.RequestedByPrincipalId))
                 {

@@ -54,11 +54,11 @@ namespace Brimerel.Agent.ServiceBundle.Tests
             WriteFile(logs, "in.log", 7);
             WriteFile(logs, "out.log", 8);
             var reports = NewFolder("C:\\Xcalibur\\system\\Exactive\\instrument\\reports");
-            WriteFile(reports, "in.pdf", 30);
-            WriteFile(reports, "out.pdf", 31);
+            WriteFile(reports, "in.pdf", ServiceBundleSettings.QECalibrationDaysConstant);
+            WriteFile(reports, "out.pdf", ServiceBundleSettings.QECalibrationDaysConstant + 1);
             var results = NewFolder("C:\\Xcalibur\\system\\Exactive\\instrument\\Procedure_results");
-            WriteFile(results, Path.Combine("Tune", "in.xml"), 7);
-            WriteFile(results, "out.xml", 8);
+            WriteFile(results, Path.Combine("Tune", "in.xml"), ServiceBundleSettings.QEProcedureResultsDaysConstant);
+            WriteFile(results, "out.xml", ServiceBundleSettings.QEProcedureResultsDaysConstant + 1);
             var settings = TestHost.Settings(s =>
             {
                 s.MassSpec.IsExactiveConfigured = true;
